@@ -208,7 +208,7 @@ GraphicsDevice, 1280, 720, false, SurfaceFormat.Color, DepthFormat.Depth24, 2, R
             }
 		}            
 
-        protected override void OnExiting(Object sender, EventArgs args)
+        protected override void OnExiting(Object sender, ExitingEventArgs args)
         {
             saveState();
             saveData();
