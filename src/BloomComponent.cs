@@ -203,7 +203,7 @@ namespace PigsCantFly
 
             // The combine effect gets the unblurred scene in texture slot 1, while the sprite
             // batch supplies renderTarget1 in slot 0.
-            GraphicsDevice.Textures[1] = (Texture)Game1.game.backBuffer;
+            parameters["BaseTexture"].SetValue(Game1.game.backBuffer);
             // Binding finalBloom resets the viewport to that target's size, so this quad covers
             // the whole full-size target.
             Viewport viewport = GraphicsDevice.Viewport;
