@@ -41,6 +41,7 @@ public class VirtualPad
     [DllImport(Sdl)] static extern IntPtr SDL_JoystickOpen(int deviceIndex);
     [DllImport(Sdl)] static extern int SDL_JoystickSetVirtualButton(IntPtr joystick, int button, byte value);
     [DllImport(Sdl)] static extern IntPtr SDL_GetError();
+    [DllImport(Sdl)] static extern int SDL_PushEvent(byte[] sdlEvent);
 
     readonly IntPtr joystick;
 
@@ -111,6 +112,16 @@ public class VirtualPad
         }
     }
 
+    /// <summary>
+    /// Asks the game to quit, as closing its window does (an SDL_QUIT event).
+    /// </summary>
+    public static void Quit()
+    {
+        byte[] sdlEvent = new byte[56];
+        BitConverter.GetBytes(0x100).CopyTo(sdlEvent, 0);
+        SDL_PushEvent(sdlEvent);
+    }
+
     static int ButtonNumber(string button)
     {
         int number = Array.IndexOf(buttonNames, button);
@@ -122,12 +133,22 @@ public class VirtualPad
 
 /// <summary>
 /// Run by DOTNET_STARTUP_HOOKS before the game's Main: plugs the pad in once the game has started
-/// SDL, then carries out the lines on standard input until it ends.
+/// SDL, then carries out the lines on standard input until it ends. .NET would end the process on
+/// SIGTERM before the game could save; the hook turns it into a quit event instead, so the game
+/// exits through its OnExiting.
 /// </summary>
 internal class StartupHook
 {
+    static PosixSignalRegistration sigterm;
+
     public static void Initialize()
     {
+        sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
+        {
+            context.Cancel = true;
+            VirtualPad.Quit();
+        });
+
         Thread thread = new Thread(() =>
         {
             VirtualPad pad = VirtualPad.Attach();
