@@ -239,6 +239,7 @@ GraphicsDevice, 1280, 720, false, SurfaceFormat.Color, DepthFormat.Depth24, 2, R
                         pressStart = false;
                         playerIndex = (PlayerIndex)i;
                         uiSystem = new UISystem();
+                        uiSystem.inMainMenu = !wantPause;
 
                         base.Update(gameTime);
                         return;
@@ -747,6 +748,7 @@ GraphicsDevice, 1280, 720, false, SurfaceFormat.Color, DepthFormat.Depth24, 2, R
                     System.IO.StreamReader streamReader = new System.IO.StreamReader(rawStream);
 
                     string label = streamReader.ReadLine();
+                    levels.Clear();
                     while (label == "level")
                     {
                         Level newLevel = new Level(false);
@@ -769,7 +771,11 @@ GraphicsDevice, 1280, 720, false, SurfaceFormat.Color, DepthFormat.Depth24, 2, R
                             seg.end.X = float.Parse(streamReader.ReadLine());
                             seg.end.Y = float.Parse(streamReader.ReadLine());
                             seg.end.Z = float.Parse(streamReader.ReadLine());
+                            seg.Calculate();
+                            newLevel.segments.Add(seg);
+                            newLevel.nodes.Add(seg.start);
                         }
+                        newLevel.nodes.Add(newLevel.segments[segCount - 1].end);
 
                         newLevel.addToMesh(ref newLevel.nodes);
 
@@ -801,9 +807,9 @@ GraphicsDevice, 1280, 720, false, SurfaceFormat.Color, DepthFormat.Depth24, 2, R
                     pig.velocity.Y = float.Parse(streamReader.ReadLine());
                     pig.velocity.Z = float.Parse(streamReader.ReadLine());
                     pig.islandCount = Int32.Parse(streamReader.ReadLine());
+                    pig.lastX = pig.position.X;
 
                     wantPause = true;
-                    uiSystem.inMainMenu = false;
 
                     streamReader.Close();
                 }
@@ -811,7 +817,7 @@ GraphicsDevice, 1280, 720, false, SurfaceFormat.Color, DepthFormat.Depth24, 2, R
                 {
                     Console.Write(exc.ToString());
                     rawStream.Close();
-                    uiSystem.inMainMenu = true;
+                    Reset();
 
                 }
             }

@@ -52,7 +52,10 @@ namespace PigsCantFly {
             levelTexture = TextureGenerator.currentTexture;
             textureRotation = TextureGenerator.rotation;
 
-            generateIsland();
+            if (generate)
+                generateIsland();
+            else
+                doneGenerating = true;
             
 
             basicEffect = new BasicEffect(Game1.game.GraphicsDevice);

@@ -70,7 +70,7 @@ namespace PigsCantFly
 		public float minHeight;
 		public int starCount = 0;
 		public float score = 0;
-		float lastX;
+		public float lastX;
 		bool onGround;
 
 		float particleSpawner;
