@@ -8,6 +8,7 @@ using System.IO.IsolatedStorage;
 using System.Reflection;
 using System.Threading;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using PigsCantFly;
 using Xunit;
@@ -122,15 +123,20 @@ public class GameFixture : IDisposable
     {
         int start = Get(() => driver.Updates);
         Stopwatch watch = Stopwatch.StartNew();
-        WaitFor(() => driver.Updates >= start + count && watch.ElapsedMilliseconds >= 100);
+        WaitFor(() => driver.Updates >= start + count && watch.ElapsedMilliseconds >= 50);
     }
 
+    /// <summary>
+    /// Holds the button until the game has seen it down, then until it has seen it up.
+    /// </summary>
     public void Press(string button)
     {
+        Buttons b = (Buttons)Enum.Parse(typeof(Buttons), button);
         Pad.Down(button);
-        Frames();
+        WaitFor(() => GamePad.GetState(PlayerIndex.One).IsButtonDown(b));
         Pad.Up(button);
-        Frames();
+        WaitFor(() => GamePad.GetState(PlayerIndex.One).IsButtonUp(b));
+        Frames(1);
     }
 
     /// <summary>

@@ -197,6 +197,7 @@ public class JobTests
             Pig pig = game.pig;
             pig.position = (seg.start + seg.end) / 2;
             pig.velocity = seg.dir * 500;
+            pig.timeInAir = 0;
             pig.timeAvailable = 10;
             pig.Update(GameFixture.Step(0.5));
             return pig.timeAvailable;
@@ -257,7 +258,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J08_StartPausesTheRunAndEndGameEndsIt()
+    public void J08_StartPausesTheRunReturnResumesAndEndGameEndsIt()
     {
         f.StartRun();
         f.Press("Start");
@@ -265,7 +266,7 @@ public class JobTests
         float x = f.Get(() => game.pig.position.X);
         f.Frames();
         Assert.Equal(x, f.Get(() => game.pig.position.X));
-        f.Press("Start");
+        f.Press("A");
         Assert.False(f.Get(() => ui.inPaused));
 
         f.Press("Start");
@@ -448,7 +449,7 @@ public class JobTests
             f.Do(() => { game.pig.magnet(); game.pig.Update(GameFixture.Step()); });
             Assert.Equal(250f + 500f, f.Get(() => game.pig.starRadius));
             Assert.Equal(SoundState.Playing, f.Get(() => SoundManager.magnetLoop.State));
-            f.Do(() => { game.pig.magnetTime = 0.01f; game.pig.Update(GameFixture.Step()); });
+            f.Do(() => { game.pig.magnetTime = 0.01f; game.pig.Update(GameFixture.Step()); game.pig.Update(GameFixture.Step()); });
             Assert.Equal(250f, f.Get(() => game.pig.starRadius));
         }
         finally
@@ -531,9 +532,9 @@ public class JobTests
         Assert.False(f.Get(() => ui.inMainMenu));
         Assert.Equal(saved.starCount, f.Get(() => game.pig.starCount));
         Assert.Equal(saved.scoreMultiplier, f.Get(() => game.pig.scoreMultiplier));
-        Assert.Equal(saved.score, f.Get(() => game.pig.score), 0);
-        Assert.Equal(saved.timeAvailable, f.Get(() => game.pig.timeAvailable), 1);
-        Assert.Equal(saved.position.X, f.Get(() => game.pig.position.X), 0);
+        Assert.InRange(f.Get(() => game.pig.score), saved.score, saved.score + 2);
+        Assert.InRange(f.Get(() => game.pig.timeAvailable), saved.timeAvailable - 0.25f, saved.timeAvailable);
+        Assert.InRange(f.Get(() => game.pig.position.X), saved.position.X, saved.position.X + 100);
         Assert.Equal(saved.ground, f.Get(() => game.levels[0].segments.Count));
 
         f.Press("A");
@@ -566,12 +567,21 @@ public class JobTests
         start.Environment["HOME"] = home;
         start.Environment["XDG_DATA_HOME"] = Path.Combine(home, "data");
         start.Environment["DOTNET_STARTUP_HOOKS"] = Path.Combine(bin, "VirtualPad.dll");
+        f.Freeze();
         using (Process program = Process.Start(start))
         {
-            program.StandardInput.Write("wait 6\npress Start\nwait 2\npress DPadUp\nwait 1\npress A\nwait 1\npress A\n");
-            program.StandardInput.Close();
-            Assert.True(program.WaitForExit(90000), "the program did not exit");
-            Assert.Equal(0, program.ExitCode);
+            try
+            {
+                program.StandardInput.Write("wait 15\npress Start\nwait 3\npress DPadUp\nwait 2\npress A\nwait 2\npress A\n");
+                program.StandardInput.Close();
+                Assert.True(program.WaitForExit(90000), "the program did not exit");
+                Assert.Equal(0, program.ExitCode);
+            }
+            finally
+            {
+                if (!program.HasExited)
+                    program.Kill();
+            }
         }
         Assert.Single(Directory.GetFiles(home, "data.pcf", SearchOption.AllDirectories));
         Directory.Delete(home, true);

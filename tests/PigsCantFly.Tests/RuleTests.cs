@@ -1,0 +1,182 @@
+// The rules that the jobs rest on, grouped by part.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.IsolatedStorage;
+using System.Linq;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Audio;
+using Microsoft.Xna.Framework.Graphics;
+using PigsCantFly;
+using Xunit;
+
+public class PlainRuleTests
+{
+    [Fact]
+    public void LineSegmentGivesItsAngleUnitDirectionAndNormal()
+    {
+        LineSegment seg = new LineSegment();
+        seg.start = new Vector3(1, 1, 0);
+        seg.end = new Vector3(1, 4, 0);
+        seg.Calculate();
+        Assert.Equal(new Vector3(0, 1, 0), seg.dir);
+        Assert.Equal(new Vector3(-1, 0, 0), seg.norm);
+        Assert.Equal(MathHelper.PiOver2, seg.angle, 5);
+
+        seg.end = seg.start;
+        seg.Calculate();
+        Assert.Equal(Vector3.Zero, seg.dir);
+    }
+
+    [Fact]
+    public void TerrainArrayGrowsAndShrinksNoFurtherThanEmpty()
+    {
+        TerrainArray array = new TerrainArray(2);
+        for (int i = 0; i < 5; i++)
+            array.Add(new VertexColorDualTexture(new Vector3(i, 0, 0), Color.White, Vector2.Zero));
+        Assert.Equal(5, array.Count);
+        Assert.Equal(4f, array[4].Position.X);
+        array.removeFromEnd(2);
+        Assert.Equal(3, array.Count);
+        array.removeFromEnd(10);
+        Assert.Equal(0, array.Count);
+    }
+
+    [Fact]
+    public void FadeTextFadesAndGrowsOverASecond()
+    {
+        FadeText text = new FadeText();
+        text.Update(TimeSpan.FromSeconds(0.5));
+        Assert.Equal(0.5f, text.alpha, 5);
+        Assert.Equal(1.5f, text.scale, 5);
+    }
+
+    [Fact]
+    public void HsvToRgbCoversTheSectorsGreyAndClamping()
+    {
+        Func<float, float, float, Color> hsv = (h, s, v) => (Color)GameFixture.Call(typeof(TextureGenerator), "hsvToRgb", h, s, v);
+        Assert.Equal(new Color(255, 0, 0), hsv(0, 100, 100));
+        Assert.Equal(new Color(0, 255, 0), hsv(120, 100, 100));
+        Assert.Equal(new Color(0, 0, 255), hsv(240, 100, 100));
+        Assert.Equal(new Color(255, 0, 255), hsv(300, 100, 100));
+        Assert.Equal(new Color(127, 127, 127), hsv(77, 0, 50));
+        Assert.Equal(hsv(360, 100, 100), hsv(999, 150, 100));
+    }
+}
+
+[Collection("Game")]
+public class GameRuleTests
+{
+    readonly GameFixture f;
+    Game1 game { get { return f.Game; } }
+
+    public GameRuleTests(GameFixture fixture)
+    {
+        f = fixture;
+    }
+
+    [Fact]
+    public void BloomBlurWeightsSumToOneAndTapsPairUp()
+    {
+        float[] weights = null;
+        Vector2[] offsets = null;
+        f.Do(() =>
+        {
+            GameFixture.Call(game.bloom, "SetBlurEffectParameters", 1f / 640, 0f);
+            Effect blur = GameFixture.Field<Effect>(game.bloom, "gaussianBlurEffect");
+            weights = blur.Parameters["SampleWeights"].GetValueSingleArray();
+            offsets = blur.Parameters["SampleOffsets"].GetValueVector2Array();
+        });
+        Assert.Equal(15, weights.Length);
+        Assert.Equal(1f, weights.Sum(), 4);
+        Assert.Equal(weights[1], weights[2]);
+        Assert.True(weights[0] > weights[13]);
+        Assert.Equal(1.5f / 640, offsets[1].X, 6);
+        Assert.Equal(-offsets[13], offsets[14]);
+    }
+
+    [Fact]
+    public void ChimesClimbToAnOctaveAndOrdinarySoundsAreCappedAtFifteen()
+    {
+        int[] steps = f.Get(() =>
+        {
+            game.sfxOn = true;
+            List<int> seen = new List<int>();
+            for (int i = 0; i < 14; i++)
+            {
+                SoundManager.PlaySound(Sounds.Chime);
+                seen.Add(GameFixture.Field<int>(typeof(SoundManager), "nextChime"));
+            }
+            SoundManager.Update(TimeSpan.FromSeconds(1.3));
+            seen.Add(GameFixture.Field<int>(typeof(SoundManager), "nextChime"));
+            return seen.ToArray();
+        });
+        Assert.Equal(1, steps[0]);
+        Assert.Equal(13, steps[12]);
+        Assert.Equal(13, steps[13]);
+        Assert.Equal(0, steps[14]);
+
+        int count = f.Get(() =>
+        {
+            List<SoundEffectInstance> instances = GameFixture.Field<List<SoundEffectInstance>>(typeof(SoundManager), "InstanceManager");
+            foreach (SoundEffectInstance instance in instances)
+                instance.Stop();
+            SoundManager.Update(TimeSpan.Zero);
+            for (int i = 0; i < 20; i++)
+                SoundManager.PlaySound(Sounds.Hit);
+            return instances.Count;
+        });
+        Assert.Equal(15, count);
+    }
+
+    [Fact]
+    public void AGeneratedIslandIsOneUnbrokenRunOfSegments()
+    {
+        List<LineSegment> segments = f.Get(() => game.levels[0].segments.ToList());
+        Assert.True(segments.Count > 50);
+        for (int i = 1; i < segments.Count; i++)
+        {
+            Assert.Equal(segments[i - 1].end, segments[i].start);
+            Assert.True(segments[i].end.X > segments[i].start.X);
+        }
+    }
+
+    static void WriteStore(string name, string text)
+    {
+        IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication();
+        store.DeleteFile(name);
+        if (text == null)
+            return;
+        using (StreamWriter writer = new StreamWriter(store.OpenFile(name, FileMode.Create)))
+            writer.Write(text);
+    }
+
+    [Fact]
+    public void MissingOrBrokenSavedFilesLeaveTheGameAsItWas()
+    {
+        f.MainMenu();
+        try
+        {
+            foreach (string data in new[] { null, "12\nnot a number\n" })
+            {
+                WriteStore("data.pcf", data);
+                f.Do(() => { game.totalStars = 5; game.topScore = 6; game.loadData(); });
+                Assert.Equal(6f, f.Get(() => game.topScore));
+            }
+
+            foreach (string state in new[] { null, "level\n1\n2\n" })
+            {
+                WriteStore("state.pcf", state);
+                f.Do(() => { game.Reset(); game.loadState(); });
+                Assert.Single(f.Get(() => game.levels));
+                Assert.Equal(1, f.Get(() => game.pig.scoreMultiplier));
+                Assert.False(f.Get(() => GameFixture.Field<bool>(game, "wantPause")));
+            }
+        }
+        finally
+        {
+            WriteStore("data.pcf", null);
+            WriteStore("state.pcf", null);
+        }
+    }
+}
