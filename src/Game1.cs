@@ -776,6 +776,7 @@ GraphicsDevice, 1280, 720, false, SurfaceFormat.Color, DepthFormat.Depth24, 2, R
                             newLevel.nodes.Add(seg.start);
                         }
                         newLevel.nodes.Add(newLevel.segments[segCount - 1].end);
+                        newLevel.doneGenerating = newLevel.endOfLevel == newLevel.nodes[newLevel.nodes.Count - 1].X;
 
                         newLevel.addToMesh(ref newLevel.nodes);
 

@@ -54,8 +54,6 @@ namespace PigsCantFly {
 
             if (generate)
                 generateIsland();
-            else
-                doneGenerating = true;
             
 
             basicEffect = new BasicEffect(Game1.game.GraphicsDevice);
@@ -93,6 +91,9 @@ namespace PigsCantFly {
             // stage A:
             if (nodes[nodes.Count - 1].X < Game1.game.pig.position.X + minToGen) {
                 List<Vector3> newNodes = new List<Vector3>();
+                // go on from the last node, which a level read back from a saved state also has
+                nextXPos = nodes[nodes.Count - 1].X;
+                yPos = nodes[nodes.Count - 1].Y;
 
                 if (currentCount < islandLength) {
                     newNodes.Add(nodes[nodes.Count - 3]);
