@@ -514,7 +514,7 @@ public class JobTests
         f.StartRun();
         f.WaitFor(() => game.pig.position.X > 2000);
         f.Freeze();
-        var saved = f.Get(() => new { game.pig.score, game.pig.starCount, game.pig.scoreMultiplier, game.pig.timeAvailable, game.pig.position, ground = game.levels[0].segments.Count });
+        var saved = f.Get(() => new { game.pig.score, game.pig.starCount, game.pig.scoreMultiplier, game.pig.timeAvailable, game.pig.position, ground = game.levels[0].segments.Select(g => g.end).ToList() });
         f.Do(() => game.pressStart = false);
         Exiting();
         Assert.NotNull(ReadStore("state.pcf"));
@@ -527,20 +527,37 @@ public class JobTests
             game.loadState();
             game.pressStart = true;
         });
-        f.Press("Start");
-        f.WaitFor(() => ui != null && ui.inPaused);
+        // Held for some frames, as a player's press is.
+        f.Pad.Down("Start");
+        f.WaitFor(() => ui != null);
+        f.Frames(8);
+        f.Pad.Up("Start");
+        f.WaitFor(() => ui.inPaused);
         Assert.False(f.Get(() => ui.inMainMenu));
         Assert.Equal(saved.starCount, f.Get(() => game.pig.starCount));
         Assert.Equal(saved.scoreMultiplier, f.Get(() => game.pig.scoreMultiplier));
         Assert.InRange(f.Get(() => game.pig.score), saved.score, saved.score + 2);
         Assert.InRange(f.Get(() => game.pig.timeAvailable), saved.timeAvailable - 0.25f, saved.timeAvailable);
         Assert.InRange(f.Get(() => game.pig.position.X), saved.position.X, saved.position.X + 100);
-        Assert.Equal(saved.ground, f.Get(() => game.levels[0].segments.Count));
+        // The saved ground leads the island (its last two segments are remade when it grows on).
+        int kept = saved.ground.Count - 2;
+        Assert.Equal(saved.ground.Take(kept), f.Get(() => game.levels[0].segments.Take(kept).Select(g => g.end).ToList()));
 
         f.Press("A");
         Assert.False(f.Get(() => ui.inPaused));
         f.WaitFor(() => game.pig.position.X > saved.position.X + 200);
         Assert.True(f.Get(() => game.pig.score) < saved.score + 10);
+
+        // The island goes on growing from the saved ground's end.
+        f.Freeze();
+        float grown = f.Get(() =>
+        {
+            Level level = game.levels[0];
+            game.pig.position.X = level.nodes[level.nodes.Count - 1].X;
+            level.Update();
+            return level.segments[level.segments.Count - 1].end.X;
+        });
+        Assert.True(grown > saved.ground[saved.ground.Count - 1].X + 1000);
 
         f.MainMenu();
         Exiting();
