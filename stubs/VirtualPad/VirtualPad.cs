@@ -3,7 +3,7 @@
  * controller on SDL's virtual joystick, inside the same libSDL2 that MonoGame loaded, so the game's
  * GamePad.GetState sees it as the first pad. Buttons are pressed by lines of text (standard input,
  * or Run from a test):
- *   press <Button>    down, held for a tenth of a second, then up
+ *   press <Button>    down, held for a fifth of a second, then up
  *   down <Button>     held until "up"
  *   up <Button>
  *   wait <seconds>
@@ -87,7 +87,7 @@ public class VirtualPad
     public void Press(string button)
     {
         Down(button);
-        Thread.Sleep(100);
+        Thread.Sleep(200);
         Up(button);
     }
 

@@ -127,13 +127,25 @@ public class GameFixture : IDisposable
     }
 
     /// <summary>
-    /// Holds the button until the game has seen it down, then until it has seen it up.
+    /// Holds the button until the game has seen it down, then until it has seen it up: one or two
+    /// frames, shorter than the menus' 0.4 s repeat even when the software renderer is slow.
     /// </summary>
     public void Press(string button)
+    {
+        Hold(button, 0);
+    }
+
+    /// <summary>
+    /// Holds the button for some updates more, as long as a player's press: the run's Start check
+    /// and the paused screen's both act on a held Start.
+    /// </summary>
+    public void Hold(string button, int updates = 8)
     {
         Buttons b = (Buttons)Enum.Parse(typeof(Buttons), button);
         Pad.Down(button);
         WaitFor(() => GamePad.GetState(PlayerIndex.One).IsButtonDown(b));
+        if (updates > 0)
+            Frames(updates);
         Pad.Up(button);
         WaitFor(() => GamePad.GetState(PlayerIndex.One).IsButtonUp(b));
         Frames(1);

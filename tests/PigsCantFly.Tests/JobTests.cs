@@ -261,7 +261,7 @@ public class JobTests
     public void J08_StartPausesTheRunReturnResumesAndEndGameEndsIt()
     {
         f.StartRun();
-        f.Press("Start");
+        f.Hold("Start");
         Assert.True(f.Get(() => ui.inPaused));
         float x = f.Get(() => game.pig.position.X);
         f.Frames();
@@ -269,7 +269,7 @@ public class JobTests
         f.Press("A");
         Assert.False(f.Get(() => ui.inPaused));
 
-        f.Press("Start");
+        f.Hold("Start");
         f.Press("DPadDown");
         f.Press("A");
         Assert.True(f.Get(() => ui.inGameOver));
@@ -527,12 +527,8 @@ public class JobTests
             game.loadState();
             game.pressStart = true;
         });
-        // Held for some frames, as a player's press is.
-        f.Pad.Down("Start");
-        f.WaitFor(() => ui != null);
-        f.Frames(8);
-        f.Pad.Up("Start");
-        f.WaitFor(() => ui.inPaused);
+        f.Hold("Start");
+        f.WaitFor(() => ui != null && ui.inPaused);
         Assert.False(f.Get(() => ui.inMainMenu));
         Assert.Equal(saved.starCount, f.Get(() => game.pig.starCount));
         Assert.Equal(saved.scoreMultiplier, f.Get(() => game.pig.scoreMultiplier));
@@ -589,7 +585,8 @@ public class JobTests
         {
             try
             {
-                program.StandardInput.Write("wait 15\npress Start\nwait 3\npress DPadUp\nwait 2\npress A\nwait 2\npress A\n");
+                // Start until the menu is surely up (the menu ignores Start), then Quit to Dash and A, A.
+                program.StandardInput.Write("wait 10\npress Start\nwait 5\npress Start\nwait 5\npress Start\nwait 3\npress DPadUp\nwait 2\npress A\nwait 2\npress A\n");
                 program.StandardInput.Close();
                 Assert.True(program.WaitForExit(90000), "the program did not exit");
                 Assert.Equal(0, program.ExitCode);

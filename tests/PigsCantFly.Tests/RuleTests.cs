@@ -95,6 +95,63 @@ public class GameRuleTests
         Assert.Equal(-offsets[13], offsets[14]);
     }
 
+    static Color[] Pixels(Texture2D texture)
+    {
+        Color[] pixels = new Color[texture.Width * texture.Height];
+        texture.GetData(pixels);
+        return pixels;
+    }
+
+    [Fact]
+    public void BloomGlowsABrightPatchIntoItsDarkSurroundings()
+    {
+        f.Freeze();
+        Color[] pixels = f.Get(() =>
+        {
+            GraphicsDevice device = game.GraphicsDevice;
+            device.SetRenderTarget(game.backBuffer);
+            device.Clear(Color.Black);
+            game.spriteBatch.Begin();
+            game.spriteBatch.Draw(game.white, new Rectangle(600, 320, 80, 80), Color.White);
+            game.spriteBatch.End();
+            device.SetRenderTarget(null);
+            game.bloom.Draw(new GameTime());
+            return Pixels(game.bloom.finalBloom);
+        });
+        Func<int, int, Color> at = (x, y) => pixels[y * 1280 + x];
+        Assert.True(at(640, 360).G > 240);
+        foreach (Color near in new[] { at(640, 308), at(640, 412), at(588, 360), at(692, 360) })
+            Assert.InRange(near.G, 20, 230);
+        Assert.True(at(640, 308).G > at(640, 290).G);
+        Assert.True(at(100, 100).G < 3);
+    }
+
+    [Fact]
+    public void AStreamerShowsItsTextureTimesItsColours()
+    {
+        f.Freeze();
+        Color centre = f.Get(() =>
+        {
+            GraphicsDevice device = game.GraphicsDevice;
+            RenderTarget2D target = new RenderTarget2D(device, 1280, 720, false, SurfaceFormat.Color, DepthFormat.Depth24);
+            Vector3 look = game.camera.LookAt;
+            Streamer streamer = new Streamer("rainbow", look - new Vector3(1000, 0, 0), Vector3.Zero, 100, 50, Color.Pink);
+            for (int i = -9; i <= 9; i++)
+                streamer.setPosition(look + new Vector3(i * 100, 0, 0), look.Y - 2200);
+            device.SetRenderTarget(target);
+            device.Clear(Color.Black);
+            streamer.Draw(TimeSpan.Zero);
+            device.SetRenderTarget(null);
+            Color result = Pixels(target)[360 * 1280 + 640];
+            target.Dispose();
+            return result;
+        });
+        // rainbow (255, 224, 112) times Pink (255, 192, 203), the vertex colour white and opaque
+        Assert.InRange(centre.R, 250, 255);
+        Assert.InRange(centre.G, 163, 174);
+        Assert.InRange(centre.B, 84, 95);
+    }
+
     [Fact]
     public void ChimesClimbToAnOctaveAndOrdinarySoundsAreCappedAtFifteen()
     {
