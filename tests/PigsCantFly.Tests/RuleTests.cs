@@ -113,6 +113,7 @@ public class GameRuleTests
             device.Clear(Color.Black);
             game.spriteBatch.Begin();
             game.spriteBatch.Draw(game.white, new Rectangle(600, 320, 80, 80), Color.White);
+            game.spriteBatch.Draw(game.white, new Rectangle(100, 100, 80, 80), new Color(50, 50, 50));
             game.spriteBatch.End();
             device.SetRenderTarget(null);
             game.bloom.Draw(new GameTime());
@@ -123,7 +124,9 @@ public class GameRuleTests
         foreach (Color near in new[] { at(640, 308), at(640, 412), at(588, 360), at(692, 360) })
             Assert.InRange(near.G, 20, 230);
         Assert.True(at(640, 308).G > at(640, 290).G);
-        Assert.True(at(100, 100).G < 3);
+        // a patch under the threshold keeps its own light and gains no glow
+        Assert.InRange(at(140, 140).G, 44, 58);
+        Assert.True(at(1000, 600).G < 3);
     }
 
     [Fact]
