@@ -385,7 +385,7 @@ GraphicsDevice, 1280, 720, false, SurfaceFormat.Color, DepthFormat.Depth24, 2, R
                     uiSystem.endGame();
                 }
 
-                if (GamePad.GetState(playerIndex).IsButtonDown(Buttons.Start))
+                if (GamePad.GetState(playerIndex).IsButtonDown(Buttons.Start) && lastState.IsButtonUp(Buttons.Start))
                 {
                     uiSystem.inPaused = true;
                 }

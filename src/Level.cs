@@ -95,7 +95,7 @@ namespace PigsCantFly {
                 nextXPos = nodes[nodes.Count - 1].X;
                 yPos = nodes[nodes.Count - 1].Y;
 
-                if (currentCount < islandLength) {
+                if (currentCount < islandLength && !doneGenerating) {
                     newNodes.Add(nodes[nodes.Count - 3]);
                     newNodes.Add(nodes[nodes.Count - 2]);
                     newNodes.Add(nodes[nodes.Count - 1]);

@@ -63,8 +63,8 @@ namespace PigsCantFly
             mainButton4.Click += new TextButtonClicked(help_Click);
             mainButton6.Click += new TextButtonClicked(exit_Click);
 
-            TextButton optionsButton1 = new TextButton("Music On", new Vector2(640, 270), font);
-            TextButton optionsButton2 = new TextButton("Sounds On", new Vector2(640, 330), font);
+            TextButton optionsButton1 = new TextButton(Game1.game.musicOn ? "Music On" : "Music Off", new Vector2(640, 270), font);
+            TextButton optionsButton2 = new TextButton(Game1.game.sfxOn ? "Sounds On" : "Sounds Off", new Vector2(640, 330), font);
             TextButton optionsButton3 = new TextButton("Back", new Vector2(640, 410), font);
             optionsButtons.Add(optionsButton1);
             optionsButtons.Add(optionsButton2);
@@ -516,10 +516,8 @@ namespace PigsCantFly
 
         bool justPressed(Buttons b)
         {
-            return (GamePad.GetState(Game1.game.playerIndex).IsButtonDown(b) && (lastState.IsButtonUp(b)));
+            return (GamePad.GetState(Game1.game.playerIndex).IsButtonDown(b) && (Game1.game.lastState.IsButtonUp(b)));
         }
-
-        GamePadState lastState;
 
         bool gameoverCanClick = false;
         float movetimer = 0;
@@ -775,7 +773,6 @@ namespace PigsCantFly
                     }
                 }
             }
-            lastState = GamePad.GetState(Game1.game.playerIndex);
         }
 
         /// <summary>

@@ -136,8 +136,8 @@ public class GameFixture : IDisposable
     }
 
     /// <summary>
-    /// Holds the button for some updates more, as long as a player's press: the run's Start check
-    /// and the paused screen's both act on a held Start.
+    /// Holds the button for some updates more, as long as a player's press, which the run and the
+    /// paused screen take as one press of Start.
     /// </summary>
     public void Hold(string button, int updates = 8)
     {

@@ -258,7 +258,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J08_StartPausesTheRunReturnResumesAndEndGameEndsIt()
+    public void J08_StartPausesTheRunStartOrReturnResumesAndEndGameEndsIt()
     {
         f.StartRun();
         f.Hold("Start");
@@ -266,6 +266,10 @@ public class JobTests
         float x = f.Get(() => game.pig.position.X);
         f.Frames();
         Assert.Equal(x, f.Get(() => game.pig.position.X));
+        f.Hold("Start");
+        Assert.False(f.Get(() => ui.inPaused));
+
+        f.Hold("Start");
         f.Press("A");
         Assert.False(f.Get(() => ui.inPaused));
 
@@ -473,7 +477,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J16_ExitSavesTheDataThatTheNextStartReads()
+    public void J16_ExitSavesTheDataThatTheNextStartReadsAndOptionsShows()
     {
         f.MainMenu();
         try
@@ -482,29 +486,36 @@ public class JobTests
             {
                 game.totalStars = 1234;
                 game.topScore = 56.5f;
-                game.sfxOn = false;
+                game.musicOn = false;
                 Unlockables.unlocked[4] = true;
             });
             Exiting();
             string[] lines = ReadStore("data.pcf").Split('\n').Select(l => l.Trim()).ToArray();
-            Assert.Equal(new[] { "1234", "56.5", "True", "False", "False", "False", "False", "False", "True" }, lines.Take(9).ToArray());
+            Assert.Equal(new[] { "1234", "56.5", "False", "True", "False", "False", "False", "False", "True" }, lines.Take(9).ToArray());
 
             f.Do(() =>
             {
                 game.totalStars = 0;
                 game.topScore = 0;
-                game.sfxOn = true;
+                game.musicOn = true;
                 Unlockables.unlocked[4] = false;
                 game.loadData();
             });
             Assert.Equal(1234, f.Get(() => game.totalStars));
             Assert.Equal(56.5f, f.Get(() => game.topScore));
-            Assert.False(f.Get(() => game.sfxOn));
+            Assert.False(f.Get(() => game.musicOn));
             Assert.True(f.Get(() => Unlockables.unlocked[4]));
+
+            // The menu that Start makes after the settings are read shows them in Options.
+            f.MainMenu();
+            Select("Options");
+            f.Press("A");
+            Assert.Equal(new[] { "Music Off", "Sounds On" }, f.Get(() => GameFixture.Field<List<TextButton>>(ui, "optionsButtons").Take(2).Select(b => b.text).ToArray()));
+            Assert.NotEqual(MediaState.Playing, f.Get(() => MediaPlayer.State));
         }
         finally
         {
-            f.Do(() => { game.sfxOn = true; Unlockables.unlocked[4] = false; });
+            f.Do(() => { game.musicOn = true; Unlockables.unlocked[4] = false; });
         }
     }
 
@@ -519,16 +530,7 @@ public class JobTests
         Exiting();
         Assert.NotNull(ReadStore("state.pcf"));
 
-        // The next start: LoadRest reads the state, then Start makes the menu.
-        f.Do(() =>
-        {
-            game.uiSystem = null;
-            game.Reset();
-            game.loadState();
-            game.pressStart = true;
-        });
-        f.Hold("Start");
-        f.WaitFor(() => ui != null && ui.inPaused);
+        Restart();
         Assert.False(f.Get(() => ui.inMainMenu));
         Assert.Equal(saved.starCount, f.Get(() => game.pig.starCount));
         Assert.Equal(saved.scoreMultiplier, f.Get(() => game.pig.scoreMultiplier));
@@ -555,9 +557,49 @@ public class JobTests
         });
         Assert.True(grown > saved.ground[saved.ground.Count - 1].X + 1000);
 
+        // A run saved in the air near the end of a finished island: the island stays as it was
+        // saved, and past its end come the trial's offer and the next island.
+        f.Do(() =>
+        {
+            Level level = game.levels[0];
+            while (!level.doneGenerating)
+            {
+                game.pig.position.X = level.nodes[level.nodes.Count - 1].X;
+                level.Update();
+            }
+            game.pig.position = new Vector3(level.endOfLevel - 1500, 5000, 0);
+            game.pig.velocity = new Vector3(100, 0, 0);
+            game.pig.timeAvailable = game.pig.maxTime;
+        });
+        Exiting();
+        Restart();
+        float end = f.Get(() => game.levels[0].endOfLevel);
+        Assert.True(f.Get(() => game.levels[0].doneGenerating));
+        f.Press("A");
+        f.WaitFor(() => game.pauseForTrial || game.pig.position.X > end + 3000);
+        Assert.Equal(end, f.Get(() => game.levels[0].nodes[game.levels[0].nodes.Count - 1].X));
+        Assert.True(f.Get(() => game.pauseForTrial));
+        Assert.True(f.Get(() => game.levels.Count == 2 && game.levels[1].nodes[0].X > end));
+
         f.MainMenu();
         Exiting();
         Assert.Null(ReadStore("state.pcf"));
+    }
+
+    /// <summary>
+    /// The next start: LoadRest reads the state, then Start makes the menu, which opens paused.
+    /// </summary>
+    void Restart()
+    {
+        f.Do(() =>
+        {
+            game.uiSystem = null;
+            game.Reset();
+            game.loadState();
+            game.pressStart = true;
+        });
+        f.Hold("Start");
+        f.WaitFor(() => ui != null && ui.inPaused);
     }
 
     [Fact]
