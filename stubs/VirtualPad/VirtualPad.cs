@@ -3,7 +3,8 @@
  * controller on SDL's virtual joystick, inside the same libSDL2 that MonoGame loaded, so the game's
  * GamePad.GetState sees it as the first pad. Buttons are pressed by lines of text (standard input,
  * or Run from a test):
- *   press <Button>    down, held for a fifth of a second, then up
+ *   press <Button>    down, held for a fifth of a second and until the game's event pump has
+ *                     seen it down, then up
  *   down <Button>     held until "up"
  *   up <Button>
  *   wait <seconds>
@@ -40,6 +41,7 @@ public class VirtualPad
     [DllImport(Sdl)] static extern int SDL_GameControllerAddMapping(string mapping);
     [DllImport(Sdl)] static extern IntPtr SDL_JoystickOpen(int deviceIndex);
     [DllImport(Sdl)] static extern int SDL_JoystickSetVirtualButton(IntPtr joystick, int button, byte value);
+    [DllImport(Sdl)] static extern byte SDL_JoystickGetButton(IntPtr joystick, int button);
     [DllImport(Sdl)] static extern IntPtr SDL_GetError();
     [DllImport(Sdl)] static extern int SDL_PushEvent(byte[] sdlEvent);
 
@@ -88,6 +90,9 @@ public class VirtualPad
     {
         Down(button);
         Thread.Sleep(200);
+        // SDL gives the state as the game's last event pump saw it; a slow frame must not miss it.
+        while (SDL_JoystickGetButton(joystick, ButtonNumber(button)) == 0)
+            Thread.Sleep(10);
         Up(button);
     }
 
