@@ -213,18 +213,28 @@ public class JobTests
         Assert.NotEqual(SoundState.Playing, f.Get(() => SoundManager.timeWarning.State));
     }
 
+    /// <summary>
+    /// Grows the first island up to its end slope, as the pig reaching each new end would (on the
+    /// game thread).
+    /// </summary>
+    Level FinishFirstIsland()
+    {
+        Level level = game.levels[0];
+        while (!level.doneGenerating)
+        {
+            game.pig.position.X = level.nodes[level.nodes.Count - 1].X;
+            level.Update();
+        }
+        return level;
+    }
+
     [Fact]
     public void J07_PastTheNextLevelPointTheNextIslandComesWithItsTitle()
     {
         Aloft();
         f.Do(() =>
         {
-            Level level = game.levels[0];
-            while (!level.doneGenerating)
-            {
-                game.pig.position.X = level.nodes[level.nodes.Count - 1].X;
-                level.Update();
-            }
+            Level level = FinishFirstIsland();
             game.pig.position = new Vector3(level.nextLevelPoint + 100, 5000, 0);
             game.pig.velocity = new Vector3(100, 0, 0);
             game.pig.timeAvailable = game.pig.maxTime;
@@ -561,12 +571,7 @@ public class JobTests
         // saved, and past its end come the trial's offer and the next island.
         f.Do(() =>
         {
-            Level level = game.levels[0];
-            while (!level.doneGenerating)
-            {
-                game.pig.position.X = level.nodes[level.nodes.Count - 1].X;
-                level.Update();
-            }
+            Level level = FinishFirstIsland();
             game.pig.position = new Vector3(level.endOfLevel - 1500, 5000, 0);
             game.pig.velocity = new Vector3(100, 0, 0);
             game.pig.timeAvailable = game.pig.maxTime;
