@@ -412,7 +412,7 @@ namespace PigsCantFly {
         // rotates a UV coordinate set
         Vector2 rotateUV(Vector2 uv) {
             float x = (float)(Math.Cos(textureRotation) * uv.X + Math.Sin(textureRotation) * uv.Y),
-                y = (float)(Math.Sin(textureRotation) * uv.X + Math.Sin(textureRotation) * uv.Y);
+                y = (float)(-Math.Sin(textureRotation) * uv.X + Math.Cos(textureRotation) * uv.Y);
             uv.X = x;
             uv.Y = y;
             return uv;

@@ -429,6 +429,10 @@ namespace PigsCantFly
 
 			starRadius = radius + magnetStrength;
 
+			glideTime -= (float)gameTime.ElapsedGameTime.TotalSeconds;
+			if (glideTime <= 0)
+				glideOn = false;
+
 			magnetTime -= (float)gameTime.ElapsedGameTime.TotalSeconds;
 			if (magnetTime <= 0)
 			{

@@ -84,6 +84,19 @@ public class JobTests
         f.WaitFor(() => !ui.inMainMenu);
         Assert.True(f.Get(() => MediaPlayer.Queue.ActiveSong == SoundManager.gameMusic));
         Assert.True(f.Get(() => game.levels.Count == 1 && game.levels[0].levelTexture != null));
+        // the ground's texture coordinates are turned by the texture's rotation, keeping lengths
+        // and right angles
+        Vector2[] turned = f.Get(() =>
+        {
+            Level level = game.levels[0];
+            float rotation = level.textureRotation;
+            level.textureRotation = 0.5f;
+            Vector2[] result = { (Vector2)GameFixture.Call(level, "rotateUV", Vector2.UnitX), (Vector2)GameFixture.Call(level, "rotateUV", Vector2.UnitY) };
+            level.textureRotation = rotation;
+            return result;
+        });
+        Assert.Equal(1f, turned[1].Length(), 4);
+        Assert.Equal(0f, Vector2.Dot(turned[0], turned[1]), 4);
 
         float startX = f.Get(() => game.pig.position.X);
         f.WaitFor(() => game.pig.position.X > startX + 1000);
@@ -459,6 +472,15 @@ public class JobTests
             Assert.Equal(30f, f.Get(() => game.pig.glideRecharge));
             float glidingFall = f.Get(() => { game.pig.velocity.Y = 0; game.pig.Update(GameFixture.Step()); return game.pig.velocity.Y; });
             Assert.Equal(-33f * 0.4f, glidingFall, 3);
+            float afterGlide = f.Get(() =>
+            {
+                game.pig.glideTime = 0.01f;
+                game.pig.Update(GameFixture.Step());
+                game.pig.velocity.Y = 0;
+                game.pig.Update(GameFixture.Step());
+                return game.pig.velocity.Y;
+            });
+            Assert.Equal(-33f, afterGlide, 3);
 
             f.Do(() => { game.pig.magnet(); game.pig.Update(GameFixture.Step()); });
             Assert.Equal(250f + 500f, f.Get(() => game.pig.starRadius));
