@@ -80,6 +80,8 @@ namespace PigsCantFly
             Vector3 n = Vector3.UnitZ;
             Vector3 perp;
             Vector3 tang = getVec3(positions[1] - positions[0]);
+            if (tang.LengthSquared() != 0)
+                tang.Normalize();
             // Crossing with +Z gives the sideways direction in XY. A segment along +X yields (0,
             // -1, 0), so with width 10 the two vertices sit 10 units below and 10 units above the
             // point.
@@ -95,7 +97,8 @@ namespace PigsCantFly
             for(int c = 1; c < positions.Count; c++)
             {
                 tang = getVec3(positions[c] - positions[c - 1]);
-                // Zero-length segments are skipped so that a zero vector is never normalized.
+                // A zero-length segment repeats the previous point's vertices, so that a zero
+                // vector is never normalized.
                 if (tang.LengthSquared() != 0)
                 {
                     tang.Normalize();
@@ -112,6 +115,11 @@ namespace PigsCantFly
                     v[c * 2 + 1].TextureCoordinate.Y = 1;
                     v[c * 2].Color = new Color(1, 1, 1, positions[c].W);
                     v[c * 2 + 1].Color = new Color(1, 1, 1, positions[c].W);
+                }
+                else
+                {
+                    v[c * 2] = v[c * 2 - 2];
+                    v[c * 2 + 1] = v[c * 2 - 1];
                 }
             }
 

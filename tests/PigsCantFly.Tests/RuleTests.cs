@@ -130,29 +130,53 @@ public class GameRuleTests
     }
 
     [Fact]
-    public void AStreamerShowsItsTextureTimesItsColours()
+    public void AStreamerShowsItsTextureTimesItsColoursAlongItsPointsOnly()
     {
         f.Freeze();
-        Color centre = f.Get(() =>
+        Color centre = default(Color);
+        int strayPixels = f.Get(() =>
         {
             GraphicsDevice device = game.GraphicsDevice;
             RenderTarget2D target = new RenderTarget2D(device, 1280, 720, false, SurfaceFormat.Color, DepthFormat.Depth24);
-            Vector3 look = game.camera.LookAt;
+            // the camera far from the world's origin, where no part of the ribbon belongs
+            BaseCamera camera = game.camera;
+            Vector3 position = camera.Position, lookAt = camera.LookAt, away = new Vector3(40000, 40000, 0);
+            camera.Position += away;
+            camera.LookAt += away;
+            camera.Reset();
+            Vector3 look = camera.LookAt;
             Streamer streamer = new Streamer("rainbow", look - new Vector3(1000, 0, 0), Vector3.Zero, 100, 50, Color.Pink);
             for (int i = -9; i <= 9; i++)
+            {
                 streamer.setPosition(look + new Vector3(i * 100, 0, 0), look.Y - 2200);
+                // standing still for a frame
+                if (i == 0)
+                    streamer.setPosition(look, look.Y - 2200);
+            }
             device.SetRenderTarget(target);
             device.Clear(Color.Black);
             streamer.Draw(TimeSpan.Zero);
             device.SetRenderTarget(null);
-            Color result = Pixels(target)[360 * 1280 + 640];
+            Color[] pixels = Pixels(target);
+            centre = pixels[360 * 1280 + 640];
+            // the ribbon is 100 either side of its points: nothing is lit beyond 200
+            float top = device.Viewport.Project(look + new Vector3(0, 200, 0), camera.Projection, camera.View, Matrix.Identity).Y;
+            float bottom = device.Viewport.Project(look - new Vector3(0, 200, 0), camera.Projection, camera.View, Matrix.Identity).Y;
+            int stray = 0;
+            for (int i = 0; i < pixels.Length; i++)
+                if ((i / 1280 < top || i / 1280 > bottom) && pixels[i].R + pixels[i].G + pixels[i].B > 6)
+                    stray++;
             target.Dispose();
-            return result;
+            camera.Position = position;
+            camera.LookAt = lookAt;
+            camera.Reset();
+            return stray;
         });
         // rainbow (255, 224, 112) times Pink (255, 192, 203), the vertex colour white and opaque
         Assert.InRange(centre.R, 250, 255);
         Assert.InRange(centre.G, 163, 174);
         Assert.InRange(centre.B, 84, 95);
+        Assert.Equal(0, strayPixels);
     }
 
     [Fact]
