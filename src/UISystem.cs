@@ -495,6 +495,7 @@ namespace PigsCantFly
         private void options_Click(TextButton item)
         {
             inOptions = true;
+            currentMenuItem = 0;
         }
 
         private void upgrade_Click(TextButton item)
@@ -506,6 +507,7 @@ namespace PigsCantFly
             else
             {
                 inUpgrade = true;
+                currentMenuItem = 0;
             }
         }
 
@@ -598,7 +600,7 @@ namespace PigsCantFly
                         movetimer = .4f;
                     }
                 }
-                if ((inUpgrade && GamePad.GetState(Game1.game.playerIndex).IsButtonDown(Buttons.DPadRight)) || GamePad.GetState(Game1.game.playerIndex).IsButtonDown(Buttons.LeftThumbstickRight))
+                if (inUpgrade && (GamePad.GetState(Game1.game.playerIndex).IsButtonDown(Buttons.DPadRight) || GamePad.GetState(Game1.game.playerIndex).IsButtonDown(Buttons.LeftThumbstickRight)))
                 {
                     moving = true;
                     movetimer -= (float)time.TotalSeconds;
@@ -608,7 +610,7 @@ namespace PigsCantFly
                         movetimer = .4f;
                     }
                 }
-                else if ((inUpgrade && GamePad.GetState(Game1.game.playerIndex).IsButtonDown(Buttons.DPadLeft)) || GamePad.GetState(Game1.game.playerIndex).IsButtonDown(Buttons.LeftThumbstickLeft))
+                else if (inUpgrade && (GamePad.GetState(Game1.game.playerIndex).IsButtonDown(Buttons.DPadLeft) || GamePad.GetState(Game1.game.playerIndex).IsButtonDown(Buttons.LeftThumbstickLeft)))
                 {
                     moving = true;
                     movetimer -= (float)time.TotalSeconds;

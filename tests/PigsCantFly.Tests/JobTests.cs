@@ -336,8 +336,7 @@ public class JobTests
         f.MainMenu();
         Select("Options");
         f.Press("A");
-        f.Press("DPadUp");
-        f.Press("DPadUp");
+        Assert.Equal(0, MenuItem());
         f.Press("A");
         Assert.False(f.Get(() => game.musicOn));
         Assert.Equal(MediaState.Stopped, f.Get(() => MediaPlayer.State));
@@ -418,7 +417,6 @@ public class JobTests
             Select("Buy Upgrades");
             f.Press("A");
             Assert.True(f.Get(() => GameFixture.Field<bool>(ui, "inUpgrade")));
-            f.Press("DPadLeft");
             Assert.Equal(0, MenuItem());
 
             f.Do(() => game.totalStars = 300);
