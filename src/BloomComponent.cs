@@ -144,6 +144,7 @@ namespace PigsCantFly
             resolveTarget.Dispose();
             renderTarget1.Dispose();
             renderTarget2.Dispose();
+            finalBloom.Dispose();
         }
 
         /// <summary>

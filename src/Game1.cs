@@ -612,7 +612,7 @@ GraphicsDevice, 1280, 720, false, SurfaceFormat.Color, DepthFormat.Depth24, 2, R
                     rawStream.Close();
                 }
             }
-
+            isolatedStorageFile.Dispose();
         }
 
         public void loadData()
@@ -650,7 +650,7 @@ GraphicsDevice, 1280, 720, false, SurfaceFormat.Color, DepthFormat.Depth24, 2, R
             {
                 Console.Write(exc.Message);
             }
-
+            isolatedStorageFile.Dispose();
         }
 
         public void saveState()
@@ -732,7 +732,7 @@ GraphicsDevice, 1280, 720, false, SurfaceFormat.Color, DepthFormat.Depth24, 2, R
                     rawStream.Close();
                 }
             }
-
+            isolatedStorageFile.Dispose();
         }
 
         public void loadState()
@@ -825,7 +825,7 @@ GraphicsDevice, 1280, 720, false, SurfaceFormat.Color, DepthFormat.Depth24, 2, R
             catch (Exception exc)
             {
             }
-
+            isolatedStorageFile.Dispose();
         }
 
 	}

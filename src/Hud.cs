@@ -92,7 +92,7 @@ namespace PigsCantFly
             // them.
             Game1.game.spriteBatch.Begin(SpriteSortMode.BackToFront, BlendState.NonPremultiplied);
 
-            Game1.game.spriteBatch.DrawString(Game1.game.smallFont, "Score: " + Game1.game.pig.score.ToString("#") + " (x" + Game1.game.pig.scoreMultiplier + ")",new Vector2(850, 80), Color.White);
+            Game1.game.spriteBatch.DrawString(Game1.game.smallFont, "Score: " + Game1.game.pig.score.ToString("0") + " (x" + Game1.game.pig.scoreMultiplier + ")",new Vector2(850, 80), Color.White);
             Game1.game.spriteBatch.DrawString(Game1.game.smallFont, "Stars: " + Game1.game.pig.starCount, new Vector2(850, 125), Color.White);
             // Air time appears only after more than one second aloft, shown with one decimal.
             if (Game1.game.pig.timeInAir > 1)

@@ -332,10 +332,10 @@ namespace PigsCantFly
 				if (Game1.game.levels.Count > 1 && position.X > Game1.game.levels[0].segments[Game1.game.levels[0].segments.Count - 1].end.X && position.X <= Game1.game.levels[1].segments[Game1.game.levels[1].segments.Count - 1].start.X && Game1.game.levelTitles.Count == 0)
 				{
 					float percent = timeAvailable / maxTime;
-					timeAvailable = maxTime * percent;					
 					maxTime = 15 - Game1.game.levelsCount;
 					if (maxTime < 8)
 						maxTime = 8;
+					timeAvailable = maxTime * percent;
 					string name = "Level " + Game1.game.levelsCount.ToString() + "\n";
 					Level currentLevel = Game1.game.levels[Game1.game.levels.Count - 1];
 					name += "Length: " + ((currentLevel.xScale * 250 * currentLevel.islandLength / 500)).ToString("#") + "m";

@@ -172,6 +172,8 @@ namespace PigsCantFly
 
             width = (int)(maxX - minX);
             height = (int)(maxY - minY);
+            if (temp != null)
+                temp.Dispose();
             temp = new RenderTarget2D(Game1.game.GraphicsDevice, width, height);
 
             // waveLen is 0.01 to 0.0397 per unit, and waveHeight is 0.1 to 0.397 of a stripe
