@@ -161,13 +161,13 @@ namespace PigsCantFly
             // The full-size scene is drawn as a quad stretched over the half-size target, so this
             // pass also shrinks the image.
             DrawFullscreenQuad(
-                (Texture2D)Game1.game.backBuffer, renderTarget1,
+                Game1.game.backBuffer, renderTarget1,
                 bloomExtractEffect,
                 IntermediateBuffer.PreBloom);
 
             // Pass 2: draw from rendertarget 1 into rendertarget 2,
             // using a shader to apply a horizontal gaussian blur filter.
-            SetBlurEffectParameters(1.0f / (float)renderTarget1.Width, 0);
+            SetBlurEffectParameters(1.0f / renderTarget1.Width, 0);
 
             // The step set just before this is one texel of the half-size target, such as 1/400
             // for a 400-wide target, so the blur offsets are measured in texels along X.
@@ -178,7 +178,7 @@ namespace PigsCantFly
 
             // Pass 3: draw from rendertarget 2 back into rendertarget 1,
             // using a shader to apply a vertical gaussian blur filter.
-            SetBlurEffectParameters(0, 1.0f / (float)renderTarget1.Height);
+            SetBlurEffectParameters(0, 1.0f / renderTarget1.Height);
             
             // The vertical pass uses a step of one texel in height, so together with the
             // horizontal pass it blurs in both directions.
@@ -252,7 +252,7 @@ namespace PigsCantFly
             Game1.game.spriteBatch.Begin(SpriteSortMode.Immediate, BlendState.Opaque);
 
             // Begin the current effect, if any.
-            if ((int)showBuffer >= (int)currentBuffer)
+            if (showBuffer >= currentBuffer)
             {
                 // With ShowBuffer set to BlurredHorizontally, the extract and horizontal blur
                 // passes apply their shaders, and the later passes just copy their texture

@@ -430,13 +430,13 @@ GraphicsDevice, 1280, 720, false, SurfaceFormat.Color, DepthFormat.Depth24, 2, R
         {
             float cameraCenter = 150;
 
-            float reqHeightFull = (float)Math.Max(250, pig.position.Y / 2 + cameraCenter);
+            float reqHeightFull = Math.Max(250, pig.position.Y / 2 + cameraCenter);
 
             float reqHeight = 1750;
 
             float reqHeightFov = (pig.position.Y - reqHeightFull + cameraCenter) / (float)Math.Tan(((this.camera.FieldOfView * 480.0) / 800.0) / 2);
 
-            float camHeight = (float)Math.Max(reqHeightFov - reqHeight, 0);
+            float camHeight = Math.Max(reqHeightFov - reqHeight, 0);
 
             float requiredLook = reqHeight / (float)Math.Tan(this.camera.FieldOfView / 2);
 

@@ -522,9 +522,7 @@ namespace PigsCantFly {
 
 
             float pos = -x * 0.1f;
-            float ran = (float) (
-                (Game1.random.Next(1000) * 0.002f - 1) * height * 0.1f + pos
-            );
+            float ran = (Game1.random.Next(1000) * 0.002f - 1) * height * 0.1f + pos;
 
             float sin = (float)(Math.Sin(x * ran  * 0.1) * height);
             float max = lastY * 0.8f + sin;

@@ -17,7 +17,7 @@ namespace PigsCantFly
         public void Calculate()
         {
             dir = end - start;
-            angle = (float)Math.Atan2((double)dir.Y, (double)dir.X);
+            angle = (float)Math.Atan2(dir.Y, dir.X);
             if (dir.LengthSquared() != 0)
             {
                 dir.Normalize();

@@ -120,8 +120,8 @@ namespace PigsCantFly
 			skinningData = model.SkinningData;
 			animRun = new AnimationPlayer(skinningData);
 			animFly = new AnimationPlayer(skinningData);
-			run = (AnimationClip)skinningData.AnimationClips["run"];
-			fly = (AnimationClip)skinningData.AnimationClips["fly"];
+			run = skinningData.AnimationClips["run"];
+			fly = skinningData.AnimationClips["fly"];
 			
 			animRun.StartClip(run);
 			animFly.StartClip(fly);
@@ -397,7 +397,7 @@ namespace PigsCantFly
 			magnetRecharge -= (float)gameTime.ElapsedGameTime.TotalSeconds;
 			glideRecharge -= (float)gameTime.ElapsedGameTime.TotalSeconds;
 
-			score += (float)(position.X - lastX) * 1.0f / 500f * scoreMultiplier;
+			score += (position.X - lastX) / 500f * scoreMultiplier;
 			if (score < 0)
 				score = 0;
 			lastX = position.X;

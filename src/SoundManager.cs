@@ -126,7 +126,7 @@ namespace PigsCantFly
 
                     // Pitch is the step divided by 12, in octaves. The third quick chime uses step
                     // 2 and plays at 2/12, and every chime after the twelfth stays at 1.0.
-                    sfxInst.Pitch = (float)nextChime++ / 12.0f;
+                    sfxInst.Pitch = nextChime++ / 12.0f;
                     // Each chime opens a 1.25 second window for the next one to climb a step.
                     chimeTime = 1.25f;
 

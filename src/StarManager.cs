@@ -55,8 +55,8 @@ namespace PigsCantFly
             for (int i = 0; i < 8; ++i)
             {
                 Vector3 temp = pos;
-                temp.X += (float)Math.Cos((float)i * (float)Math.PI * 2.0f / (float)8) * rad;
-                temp.Y += (float)Math.Sin((float)i * (float)Math.PI * 2.0f / (float)8) * rad;
+                temp.X += (float)Math.Cos(i * (float)Math.PI * 2.0f / 8) * rad;
+                temp.Y += (float)Math.Sin(i * (float)Math.PI * 2.0f / 8) * rad;
                 // Z is forced to 0 whatever pos.Z is.
                 temp.Z = 0;
 

@@ -109,7 +109,7 @@ namespace PigsCantFly
                     v[c * 2 + 1].Position = getVec3(positions[c]) - (perp * width);
                     // U runs along the trail as c divided by the point count. V is 0 on one side
                     // of the ribbon and 1 on the other.
-                    v[c * 2].TextureCoordinate.X = (float)c / (float)positions.Count;
+                    v[c * 2].TextureCoordinate.X = (float)c / positions.Count;
                     v[c * 2 + 1].TextureCoordinate.X = v[c * 2].TextureCoordinate.X;
                     v[c * 2].TextureCoordinate.Y = 0;
                     v[c * 2 + 1].TextureCoordinate.Y = 1;

@@ -308,7 +308,7 @@ namespace PigsCantFly
                     break;
             }
 
-            return new Color((float)r, (float)g, (float)b);
+            return new Color(r, g, b);
         }   
     }
 }

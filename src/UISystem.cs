@@ -36,8 +36,8 @@ namespace PigsCantFly
             font = Game1.game.Content.Load<SpriteFont>("folkFont_large");
             clickedFont = Game1.game.Content.Load<SpriteFont>("folkFont_large_bright");
 
-            windowPos = new Vector2((float)(640 - window.Width/2), (float)(360 - window.Height/2));
-            logoPos = new Vector2((float)(640 - logo.Width / 2), (float)(100 - logo.Height / 2));
+            windowPos = new Vector2(640 - window.Width/2, 360 - window.Height/2);
+            logoPos = new Vector2(640 - logo.Width / 2, 100 - logo.Height / 2);
 
             TextButton mainButton1 = new TextButton("Play Game",new Vector2(640, 230), font);
             TextButton mainButton2 = new TextButton("Buy Upgrades", new Vector2(640, 290), font);
