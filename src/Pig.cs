@@ -151,8 +151,7 @@ namespace PigsCantFly
 		{
 			float gravity = -33;
 
-			bool diving = false;
-			diving |= GamePad.GetState(Game1.game.playerIndex).IsButtonDown(Buttons.A) || Keyboard.GetState().IsKeyDown(Keys.Space);
+			bool diving = GamePad.GetState(Game1.game.playerIndex).IsButtonDown(Buttons.A) || Keyboard.GetState().IsKeyDown(Keys.Space);
 			if (diving)
 			{
 				gravity *= 3.5f;
@@ -254,8 +253,7 @@ namespace PigsCantFly
 							Game1.game.hud.addBad();
 							for (int i = 0; i < num; i++)
 							{
-								Color c = Color.Red;
-								Game1.game.particleManager.addParticle(position, c, 20 + Game1.random.Next(20));
+								Game1.game.particleManager.addParticle(position, Color.Red, 20 + Game1.random.Next(20));
 							}
 							velocity *= 0.6f;
 							SoundManager.PlaySound(Sounds.BadLanding);
@@ -381,9 +379,8 @@ namespace PigsCantFly
 					int num = 1 + Game1.random.Next(10);
 					for (int i = 0; i < num; i++)
 					{
-						Color color = Color.Green;
 						Vector3 p = lastPosition + dir * (Game1.random.Next(100) * 0.01f);
-						Game1.game.particleManager.addParticle(p, color, 20 + Game1.random.Next(20));
+						Game1.game.particleManager.addParticle(p, Color.Green, 20 + Game1.random.Next(20));
 					}
 					nextParticle = 0.1f;
 				}
@@ -608,8 +605,7 @@ namespace PigsCantFly
 			int num = (Game1.random.Next(5) + 10);
 			for (int i = 0; i < num; i++)
 			{
-				Color color = Color.Gray;
-				Game1.game.particleManager.addParticle(lastPosition, color, 20 + Game1.random.Next(20));
+				Game1.game.particleManager.addParticle(lastPosition, Color.Gray, 20 + Game1.random.Next(20));
 			}
 			SoundManager.PlaySound(Sounds.Boost);
 		}

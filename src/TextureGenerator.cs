@@ -189,9 +189,7 @@ namespace PigsCantFly
                     // The offset depends only on a vertex's own position, so duplicate vertices
                     // shared by neighbouring quads move together and the mesh opens no cracks.
                     // Only X changes, so every row keeps its height.
-                    float px = v.Position.X + (float)(Math.Sin(v.Position.Y * waveLen) * Math.Cos(v.Position.X * waveLen)) * stripeWidth * waveHeight;
-
-                    v.Position.X = px;
+                    v.Position.X += (float)(Math.Sin(v.Position.Y * waveLen) * Math.Cos(v.Position.X * waveLen)) * stripeWidth * waveHeight;
                 }
                 // VertexPositionColor is a struct, so the modified copy has to be written back
                 // into the list.
@@ -252,11 +250,10 @@ namespace PigsCantFly
             // Zero saturation gives a grey with brightness v.
             if (s == 0)
             {
-                var col = v;
-                b = col;
-                g = col;
-                r = col;
-                return new Color( r,  g,  b);
+                b = v;
+                g = v;
+                r = v;
+                return new Color(r, g, b);
             }
 
 
