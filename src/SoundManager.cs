@@ -45,7 +45,7 @@ namespace PigsCantFly
 
         public static void Initialize()
         {
-            for (int i = 0; i < 18; i++)
+            for (int i = 0; i < (int)Sounds.Count; i++)
             {
                 // Each asset name comes from the Sounds member for index i, so the enum order has
                 // to match the order the list is filled in.
@@ -143,14 +143,14 @@ namespace PigsCantFly
                         tempMul = 12.0f;
                     }
 
-                    sfxInst.Pitch = (float)(tempMul++) / 12.0f;
+                    sfxInst.Pitch = tempMul / 12.0f;
                     sfxInst.Volume = 0.8f;
                     sfxInst.Play();
                     InstanceManager.Add(sfxInst);
 
-                    // The effect at index 1 is layered on top at half volume. Like the chime, this
+                    // The Boost effect is layered on top at half volume. Like the chime, this
                     // branch skips the 15-instance cap.
-                    sfxInst = sounds[1].CreateInstance();
+                    sfxInst = sounds[(int)Sounds.Boost].CreateInstance();
                     sfxInst.Volume = 0.5f;
                     sfxInst.Play();
                     InstanceManager.Add(sfxInst);
