@@ -98,7 +98,7 @@ namespace PigsCantFly
                 if (sound == Sounds.MagnetLoop)
                 {
                     // Loop instances are kept in their own fields and are not added to
-                    // InstanceManager, so KillSounds and the pruning in Update never touch them.
+                    // trackedInstances, so KillSounds and the pruning in Update never touch them.
                     magnetLoop = sfxInst;
                     magnetLoop.IsLooped = true;
                     magnetLoop.Play();
@@ -131,7 +131,7 @@ namespace PigsCantFly
                     chimeTime = 1.25f;
 
                     sfxInst.Play();
-                    InstanceManager.Add(sfxInst);
+                    trackedInstances.Add(sfxInst);
                 }
                 else if (sound == Sounds.PerfectSlide)
                 {
@@ -146,23 +146,23 @@ namespace PigsCantFly
                     sfxInst.Pitch = tempMul / 12.0f;
                     sfxInst.Volume = 0.8f;
                     sfxInst.Play();
-                    InstanceManager.Add(sfxInst);
+                    trackedInstances.Add(sfxInst);
 
                     // The Boost effect is layered on top at half volume. Like the chime, this
                     // branch skips the 15-instance cap.
                     sfxInst = sounds[(int)Sounds.Boost].CreateInstance();
                     sfxInst.Volume = 0.5f;
                     sfxInst.Play();
-                    InstanceManager.Add(sfxInst);
+                    trackedInstances.Add(sfxInst);
                 }
                 else
                 {
                     // Ordinary effects are capped at 15 tracked instances, and any request beyond
                     // that is dropped without a sound.
-                    if (InstanceManager.Count < 15)
+                    if (trackedInstances.Count < 15)
                     {
                         sfxInst.Play();
-                        InstanceManager.Add(sfxInst);
+                        trackedInstances.Add(sfxInst);
                     }
                 }
             }
@@ -188,15 +188,15 @@ namespace PigsCantFly
         /// </summary>
         public void PlaySound(SoundEffect Snd)
         {
-            if (InstanceManager.Count < 15)
+            if (trackedInstances.Count < 15)
             {
                 SoundEffectInstance SndInst = Snd.CreateInstance();
                 SndInst.Play();
-                InstanceManager.Add(SndInst);
+                trackedInstances.Add(SndInst);
             }
         }
 
-        private static List<SoundEffectInstance> InstanceManager = new List<SoundEffectInstance>();
+        private static List<SoundEffectInstance> trackedInstances = new List<SoundEffectInstance>();
 
         /// <summary>
         /// Only tracked instances are stopped here; they leave the list on the next Update, once
@@ -204,7 +204,7 @@ namespace PigsCantFly
         /// </summary>
         public static void KillSounds()
         {
-            foreach (SoundEffectInstance SndInst in InstanceManager)
+            foreach (SoundEffectInstance SndInst in trackedInstances)
             {
                 SndInst.Stop();
             }
@@ -229,7 +229,7 @@ namespace PigsCantFly
 
             // Stopped instances are collected first and removed afterwards, because removing from
             // a List while enumerating it throws.
-            foreach (SoundEffectInstance SndInst in InstanceManager)
+            foreach (SoundEffectInstance SndInst in trackedInstances)
             {
                 if (SndInst.State == SoundState.Stopped)
                 {
@@ -239,7 +239,7 @@ namespace PigsCantFly
 
             foreach (SoundEffectInstance SndInst in SndInstsToRemove)
             {
-                InstanceManager.Remove(SndInst);
+                trackedInstances.Remove(SndInst);
             }
 
             chimeTime -= (float)time.TotalSeconds;

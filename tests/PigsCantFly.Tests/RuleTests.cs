@@ -202,7 +202,7 @@ public class GameRuleTests
 
         int count = f.Get(() =>
         {
-            List<SoundEffectInstance> instances = GameFixture.Field<List<SoundEffectInstance>>(typeof(SoundManager), "InstanceManager");
+            List<SoundEffectInstance> instances = GameFixture.Field<List<SoundEffectInstance>>(typeof(SoundManager), "trackedInstances");
             foreach (SoundEffectInstance instance in instances)
                 instance.Stop();
             SoundManager.Update(TimeSpan.Zero);
