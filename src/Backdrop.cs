@@ -54,8 +54,8 @@ namespace PigsCantFly
         public void Draw(TimeSpan time)
         {
             float percentTimeLeft = Game1.game.pig.timeAvailable / Game1.game.pig.maxTime;
-            float flowerRot = percentTimeLeft * MathHelper.PiOver2;
-            Vector2 mPosition = new Vector2((float)Math.Cos(flowerRot),-(float)Math.Sin(flowerRot))*200 + new Vector2(120,250);
+            float moonAngle = percentTimeLeft * MathHelper.PiOver2;
+            Vector2 moonPosition = new Vector2((float)Math.Cos(moonAngle),-(float)Math.Sin(moonAngle))*200 + new Vector2(120,250);
             if (percentTimeLeft > .5f)
             {
                 pulseUp = true;
@@ -108,7 +108,7 @@ namespace PigsCantFly
             Game1.game.spriteBatch.End();
 
             Game1.game.spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.NonPremultiplied, null, DepthStencilState.Default, null);
-            Game1.game.spriteBatch.Draw(moon, mPosition, null, moonColor, 0, Vector2.Zero, 1.0f, SpriteEffects.None, 1);
+            Game1.game.spriteBatch.Draw(moon, moonPosition, null, moonColor, 0, Vector2.Zero, 1.0f, SpriteEffects.None, 1);
             for (int i = 0; i < cloudPositions.Count; ++i)
             {
                 Game1.game.spriteBatch.Draw(clouds[(int)cloudPositions[i].W], new Vector2(cloudPositions[i].X, cloudPositions[i].Y), null, Color.White, 0, Vector2.Zero, 1.0f, SpriteEffects.None, 1);

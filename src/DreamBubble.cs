@@ -18,11 +18,11 @@ namespace PigsCantFly
         BasicEffect effect;
         Vector3 velocity;
 
-        public BubbleQuad(int xOffset, float yOFfset, float xSize, float ySize)
+        public BubbleQuad(int xOffset, float yOffset, float xSize, float ySize)
         {
             effect = new BasicEffect(Game1.game.GraphicsDevice);
             rotationRate = Game1.random.Next(100) * .01f - .5f;
-            position = new Vector3(xOffset * xSize, yOFfset * ySize, (Game1.random.Next(100) * .01f));
+            position = new Vector3(xOffset * xSize, yOffset * ySize, (Game1.random.Next(100) * .01f));
             alpha = 1;
             scale = 1;
             velocity = new Vector3(Game1.random.Next(200) *.01f - 1,Game1.random.Next(200)*.01f - 1,0)*(Game1.random.Next(10,30));
@@ -37,22 +37,22 @@ namespace PigsCantFly
             verts = new VertexPositionColorTexture[count*3];
             for (int i = 0; i < count; ++i)
             {
-                VertexPositionColorTexture v1_ = new VertexPositionColorTexture();
-                VertexPositionColorTexture v2_ = new VertexPositionColorTexture();
-                VertexPositionColorTexture v3_ = new VertexPositionColorTexture();
+                VertexPositionColorTexture v1 = new VertexPositionColorTexture();
+                VertexPositionColorTexture v2 = new VertexPositionColorTexture();
+                VertexPositionColorTexture v3 = new VertexPositionColorTexture();
 
-                v1_.Position = new Vector3();
-                v2_.Position = new Vector3((float)Math.Cos(i*stepSize)*xSize,(float)Math.Sin(i*stepSize)*ySize,0);
-                v3_.Position = new Vector3((float)Math.Cos((i+1)*stepSize) * xSize, (float)Math.Sin((i+1) * stepSize) * ySize, 0);
+                v1.Position = new Vector3();
+                v2.Position = new Vector3((float)Math.Cos(i*stepSize)*xSize,(float)Math.Sin(i*stepSize)*ySize,0);
+                v3.Position = new Vector3((float)Math.Cos((i+1)*stepSize) * xSize, (float)Math.Sin((i+1) * stepSize) * ySize, 0);
 
  
-                v1_.TextureCoordinate = new Vector2((position.X + v1_.Position.X) / 1280 , 1 - (position.Y + v1_.Position.Y) / 720 );
-                v2_.TextureCoordinate = new Vector2((position.X + v2_.Position.X) / 1280 , 1 - (position.Y + v2_.Position.Y) / 720 );
-                v3_.TextureCoordinate = new Vector2((position.X + v3_.Position.X) /1280 , 1 - (position.Y + v3_.Position.Y) / 720 );
+                v1.TextureCoordinate = new Vector2((position.X + v1.Position.X) / 1280 , 1 - (position.Y + v1.Position.Y) / 720 );
+                v2.TextureCoordinate = new Vector2((position.X + v2.Position.X) / 1280 , 1 - (position.Y + v2.Position.Y) / 720 );
+                v3.TextureCoordinate = new Vector2((position.X + v3.Position.X) /1280 , 1 - (position.Y + v3.Position.Y) / 720 );
 
-                verts[i * 3] = v3_; 
-                verts[i * 3 + 1] = v2_;
-                verts[i * 3 + 2] = v1_;
+                verts[i * 3] = v3; 
+                verts[i * 3 + 1] = v2;
+                verts[i * 3 + 2] = v1;
             }
         }
 
@@ -73,10 +73,10 @@ namespace PigsCantFly
             effect.Texture = texture;
             effect.TextureEnabled = true;
             effect.Texture = texture;
-            float alpha_ = alpha * 2;
-            if (alpha_ > 1)
-                alpha_ = 1;
-            effect.Alpha = alpha_;
+            float drawAlpha = alpha * 2;
+            if (drawAlpha > 1)
+                drawAlpha = 1;
+            effect.Alpha = drawAlpha;
             
             effect.CurrentTechnique.Passes[0].Apply();
             Game1.game.GraphicsDevice.RasterizerState = RasterizerState.CullNone;

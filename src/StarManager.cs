@@ -54,13 +54,13 @@ namespace PigsCantFly
 
             for (int i = 0; i < 8; ++i)
             {
-                Vector3 temp = pos;
-                temp.X += (float)Math.Cos(i * (float)Math.PI * 2.0f / 8) * rad;
-                temp.Y += (float)Math.Sin(i * (float)Math.PI * 2.0f / 8) * rad;
+                Vector3 starPosition = pos;
+                starPosition.X += (float)Math.Cos(i * (float)Math.PI * 2.0f / 8) * rad;
+                starPosition.Y += (float)Math.Sin(i * (float)Math.PI * 2.0f / 8) * rad;
                 // Z is forced to 0 whatever pos.Z is.
-                temp.Z = 0;
+                starPosition.Z = 0;
 
-                addStar(temp, 3);
+                addStar(starPosition, 3);
             }
         }
 
@@ -81,10 +81,10 @@ namespace PigsCantFly
 
             // The star's points are added to the pig's total before the star is removed.
             Game1.game.pig.starCount += stars[id].points;
-            Star temp = stars[id];
+            Star star = stars[id];
             stars.RemoveAt(id);
-            temp.disappearing = true;
-            disappearingStars.Add(temp);
+            star.disappearing = true;
+            disappearingStars.Add(star);
         }
 
         public void Draw()

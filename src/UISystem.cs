@@ -100,34 +100,34 @@ namespace PigsCantFly
             upgradeBack = new TextButton("Press B to Go Back", new Vector2(640, 600), font);
             upgradeBack.Click += new TextButtonClicked(upgradeBack_Click);
 
-            float xPos, temp;
-            float yPos, temp2;
+            float xPos, columnSpacing;
+            float yPos, rowSpacing;
 
             xPos = 305;
             yPos = 160;
-            temp = 225;
-            temp2 = 140;
+            columnSpacing = 225;
+            rowSpacing = 140;
 
             UpgradeButton upgrade1 = new UpgradeButton("boost1", new Vector2(xPos, yPos), 300, smallFont);
-            xPos += temp;
+            xPos += columnSpacing;
             UpgradeButton upgrade2 = new UpgradeButton("boost2", new Vector2(xPos, yPos), 1000, smallFont);
-            xPos += temp;
+            xPos += columnSpacing;
             UpgradeButton upgrade3 = new UpgradeButton("boost3", new Vector2(xPos, yPos), 2500, smallFont);
 
-            yPos += temp2;
-            xPos -= (temp * 2);
+            yPos += rowSpacing;
+            xPos -= (columnSpacing * 2);
             UpgradeButton upgrade4 = new UpgradeButton("glide1", new Vector2(xPos, yPos), 250, smallFont);
-            xPos += temp;
+            xPos += columnSpacing;
             UpgradeButton upgrade5 = new UpgradeButton("glide2", new Vector2(xPos, yPos), 720, smallFont);
-            xPos += temp;
+            xPos += columnSpacing;
             UpgradeButton upgrade6 = new UpgradeButton("glide3", new Vector2(xPos, yPos), 2000, smallFont);
 
-            yPos += temp2;
-            xPos -= (temp * 2);
+            yPos += rowSpacing;
+            xPos -= (columnSpacing * 2);
             UpgradeButton upgrade7 = new UpgradeButton("magnet1", new Vector2(xPos, yPos), 400, smallFont);
-            xPos += temp;
+            xPos += columnSpacing;
             UpgradeButton upgrade8 = new UpgradeButton("magnet2", new Vector2(xPos, yPos), 1200, smallFont);
-            xPos += temp;
+            xPos += columnSpacing;
             UpgradeButton upgrade9 = new UpgradeButton("magnet3", new Vector2(xPos, yPos), 3000, smallFont);
 
 
