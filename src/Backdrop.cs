@@ -103,7 +103,7 @@ namespace PigsCantFly
             Game1.game.spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.Additive, null, DepthStencilState.Default, null);
             for (int i = 0; i < stars.Count; ++i)
             {
-                Game1.game.spriteBatch.Draw(stars[i], Vector2.Zero, null, new Color(1, 1, 1, ((.7f + .3f * (float)Math.Sin(totaltime + i * MathHelper.TwoPi / stars.Count)))), 0, Vector2.Zero, 1.0f, SpriteEffects.None, 1);
+                Game1.game.spriteBatch.Draw(stars[i], Vector2.Zero, null, new Color(1, 1, 1, .7f + .3f * (float)Math.Sin(totaltime + i * MathHelper.TwoPi / stars.Count)), 0, Vector2.Zero, 1.0f, SpriteEffects.None, 1);
             }
             Game1.game.spriteBatch.End();
 

@@ -336,7 +336,7 @@ namespace PigsCantFly
 					timeAvailable = maxTime * percent;
 					string name = "Level " + Game1.game.levelsCount.ToString() + "\n";
 					Level currentLevel = Game1.game.levels[Game1.game.levels.Count - 1];
-					name += "Length: " + ((currentLevel.xScale * 250 * currentLevel.islandLength / 500)).ToString("#") + "m";
+					name += "Length: " + (currentLevel.xScale * 250 * currentLevel.islandLength / 500).ToString("#") + "m";
 					Game1.game.levelTitles.Add(new LevelTitle(name));
 				}
 			}

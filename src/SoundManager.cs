@@ -84,7 +84,7 @@ namespace PigsCantFly
         public static void PlaySound(Sounds sound)
         {
             // When effects are muted, nothing is created or tracked.
-            if (!(Game1.game.sfxOn))
+            if (!Game1.game.sfxOn)
             {
                 return;
             }

@@ -156,7 +156,7 @@ namespace PigsCantFly
             for (int i = consider; i >= 0; --i)
             {
                 // Stars more than 1500 units behind the pig along X are dropped without scoring.
-                if (stars[i].position.X < Game1.game.pig.position.X - (1500))
+                if (stars[i].position.X < Game1.game.pig.position.X - 1500)
                 {
                     stars.RemoveAt(i);
                 }

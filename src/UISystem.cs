@@ -463,11 +463,11 @@ namespace PigsCantFly
 
             if (Game1.game.sfxOn)
             {
-                item.text = ("Sounds On");
+                item.text = "Sounds On";
             }
             else
             {
-                item.text = ("Sounds Off");
+                item.text = "Sounds Off";
             }
         }
 
@@ -477,11 +477,11 @@ namespace PigsCantFly
 
             if (Game1.game.musicOn)
             {
-                item.text = ("Music On");
+                item.text = "Music On";
             }
             else
             {
-                item.text = ("Music Off");
+                item.text = "Music Off";
             }
 
             SoundManager.UpdateMusic(true);
