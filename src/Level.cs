@@ -238,12 +238,12 @@ namespace PigsCantFly {
         void addEndSlope(ref List<Vector3> modify) {
          
             signPosition = new Vector3(nextXPos, yPos, 0);
-            var sign1 = modify[modify.Count - 1] - modify[modify.Count - 2];
-            sign1.Normalize();
+            var slopeDirection = modify[modify.Count - 1] - modify[modify.Count - 2];
+            slopeDirection.Normalize();
             
-            signPosition.X += sign1.Y * 150;
-            signPosition.Y += sign1.X * 150;
-            signRotation = (float) Math.Atan2(sign1.Y, sign1.X);
+            signPosition.X += slopeDirection.Y * 150;
+            signPosition.Y += slopeDirection.X * 150;
+            signRotation = (float) Math.Atan2(slopeDirection.Y, slopeDirection.X);
 
             for (int i = 0; i < 28; i++) {
                 nextXPos += 375;
